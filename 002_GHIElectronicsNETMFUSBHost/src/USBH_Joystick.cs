@@ -1,6 +1,10 @@
 using System.Runtime.CompilerServices;
 
 namespace GHIElectronics.NETMF.USBHost {
+    public enum USBH_JoystickButtonState {
+        Released = 0,
+        Pressed = 1,
+    }
     /// <summary>
     /// ChangedButton is a plain index, not an enum value.
     /// </summary>

@@ -4,6 +4,20 @@ using System.Threading;
 
 namespace GHIElectronics.NETMF.USBHost {
     /// <summary>
+    /// Each value is the bit number of the button in a report.
+    /// </summary>
+    public enum USBH_MouseButton {
+        LeftButton = 0,
+        RightButton = 1,
+        MiddleButton = 2,
+        XButton1 = 3,
+        XButton2 = 4,
+    }
+    public enum USBH_MouseButtonState {
+        Released = 0,
+        Pressed = 1,
+    }
+    /// <summary>
     /// Absolute position reported by the native side, kept within SetCursorBounds.
     /// </summary>
     public class USBH_MouseCursor {
@@ -222,23 +236,23 @@ namespace GHIElectronics.NETMF.USBHost {
                             if (((oldButtons & (1 << f))) != bitMask) {
 
                                 #region Set global buttons states
+                                // Each button field holds Pressed or Released, whatever its bit.
+                                USBH_MouseButtonState state = (bitMask != 0) ? USBH_MouseButtonState.Pressed : USBH_MouseButtonState.Released;
                                 switch (f) {
                                     case 0:
-                                        // The cast holds the raw bit value, so a pressed right
-                                        // button stores 2 and a pressed XButton2 stores 16.
-                                        this.LeftButton = (USBH_MouseButtonState)bitMask;
+                                        this.LeftButton = state;
                                         break;
                                     case 1:
-                                        this.RightButton = (USBH_MouseButtonState)bitMask;
+                                        this.RightButton = state;
                                         break;
                                     case 2:
-                                        this.MiddleButton = (USBH_MouseButtonState)bitMask;
+                                        this.MiddleButton = state;
                                         break;
                                     case 3:
-                                        this.XButton1 = (USBH_MouseButtonState)bitMask;
+                                        this.XButton1 = state;
                                         break;
                                     case 4:
-                                        this.XButton2 = (USBH_MouseButtonState)bitMask;
+                                        this.XButton2 = state;
                                         break;
                                 }
                                 #endregion

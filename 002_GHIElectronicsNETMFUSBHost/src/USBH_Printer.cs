@@ -3,6 +3,16 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace GHIElectronics.NETMF.USBHost {
+    /// <summary>
+    /// The port status bits of the USB printer class.
+    /// </summary>
+    [Flags]
+    public enum USBH_PrinterStatus {
+        NotError = 0x08,
+        Selected = 0x10,
+        PaperEmpty = 0x20,
+    }
+
     public class USBH_PrinterEventArgs { }
 
     public delegate void USBH_PrinterEventHandler(USBH_Printer sender, USBH_PrinterEventArgs args);

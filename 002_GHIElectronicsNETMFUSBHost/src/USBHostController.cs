@@ -7,6 +7,15 @@ using Microsoft.SPOT.Hardware;
 
 namespace GHIElectronics.NETMF.USBHost {
     /// <summary>
+    /// Why the last device connected badly.
+    /// </summary>
+    public enum USBH_ERROR {
+        NoError = 0,
+        UnknownDevice = 1,
+        OpenFailed = 2,
+    }
+
+    /// <summary>
     /// Tracks attached devices and turns native connect, disconnect and bad-connection events into
     /// managed events.
     /// </summary>

@@ -94,9 +94,9 @@ namespace WatchRobot{
 
                     int bitsRead = watchComs.Read(buffer, 0, buffer.Length);
 
-                    // Only replies with this four-byte header are accepted; bytes 4 to 6 then hold
-                    // X, Y and Z.
-                    if (buffer[0] == 0xFF && buffer[1] == 0x06 && buffer[2] == 0x07 && buffer[3] == 0x01)
+                    // Only whole replies read now, with this four-byte header, are accepted; bytes
+                    // 4 to 6 then hold X, Y and Z.
+                    if (bitsRead >= 7 && buffer[0] == 0xFF && buffer[1] == 0x06 && buffer[2] == 0x07 && buffer[3] == 0x01)
                     {
                         lock (watchLock)
                         {
