@@ -9,5 +9,7 @@ dotnet test --no-build 001_RobotConsole/tests/RobotConsole.Tests
 tests=002_GHIElectronicsNETMFUSBHost/tests/USBHost.Tests/bin/Debug/net48
 # A Watch takes every device that connects for the life of its process, so its tests run alone.
 for run in "-noclass USBHost.Tests.WatchTests" "-class USBHost.Tests.WatchTests"; do
-    USBH_PORTS=$(mktemp -d) stubs/firmware/firmware $tests/xunit.console.exe $tests/USBHost.Tests.dll -appdomains denied $run
+    ports=$(mktemp -d)
+    USBH_PORTS=$ports stubs/firmware/firmware $tests/xunit.console.exe $tests/USBHost.Tests.dll -appdomains denied $run
+    rm -rf "$ports"
 done

@@ -74,18 +74,20 @@ static int entry_type(const char *name) {
     return TYPE_NONE;
 }
 
+struct event { unsigned id, data1, data2; };
+
 /* Scans the ports folder, as the board raises its events: connect (100, id, type << 8 |
  * interface), disconnect (2, 2, id) and bad connection (3, 3, port). */
 static void *watch_ports(void *folder) {
     mono_thread_attach(domain);
     for (;;) {
-        unsigned events[3 * MAX_DEVICES][3];
+        struct event events[2 * MAX_DEVICES];
         int count = 0;
         pthread_mutex_lock(&lock);
         if (reset_requested) {
             for (int i = 0; i < device_count; i++)
                 if (devices[i].id)
-                    memcpy(events[count++], (unsigned[]){ 2, 2, devices[i].id }, sizeof events[0]);
+                    events[count++] = (struct event){ 2, 2, devices[i].id };
             device_count = reset_requested = 0;
         }
         for (int i = 0; i < device_count; i++)
@@ -112,21 +114,21 @@ static void *watch_ports(void *folder) {
             else
                 device->id = next_id++;
             if (device->id)
-                memcpy(events[count++], (unsigned[]){ 100, device->id, type << 8 | 0 }, sizeof events[0]);
+                events[count++] = (struct event){ 100, device->id, type << 8 | 0 };
             else
-                memcpy(events[count++], (unsigned[]){ 3, 3, PORT_NUMBER }, sizeof events[0]);
+                events[count++] = (struct event){ 3, 3, PORT_NUMBER };
         }
         if (dir)
             closedir(dir);
         for (int i = device_count - 1; i >= 0; i--)
             if (!devices[i].seen) {
                 if (devices[i].id)
-                    memcpy(events[count++], (unsigned[]){ 2, 2, devices[i].id }, sizeof events[0]);
+                    events[count++] = (struct event){ 2, 2, devices[i].id };
                 devices[i] = devices[--device_count];
             }
         pthread_mutex_unlock(&lock);
         for (int i = 0; i < count; i++)
-            raise_event(events[i][0], events[i][1], events[i][2]);
+            raise_event(events[i].id, events[i].data1, events[i].data2);
         usleep(50 * 1000);
     }
     return NULL;
@@ -262,9 +264,9 @@ static void set_baudrate(struct termios *settings, int32_t rate) {
 }
 
 /* System.IO.Ports.Parity: None, Odd, Even, Mark, Space. */
-static void set_parity(struct termios *settings, uint32_t parity) {
+static void set_parity(struct termios *settings, int32_t parity) {
     static const tcflag_t flags[] = { 0, PARENB | PARODD, PARENB, PARENB | CMSPAR | PARODD, PARENB | CMSPAR };
-    if (parity >= sizeof flags / sizeof flags[0])
+    if ((uint32_t)parity >= sizeof flags / sizeof flags[0])
         mono_raise_exception(mono_get_exception_argument_out_of_range("Parity"));
     settings->c_cflag = (settings->c_cflag & ~(PARENB | PARODD | CMSPAR)) | flags[parity];
 }
@@ -277,10 +279,16 @@ static void set_data_bits(struct termios *settings, int32_t bits) {
 }
 
 /* System.IO.Ports.StopBits: None, One, Two, OnePointFive; the line takes 1.5 as two. */
-static void set_stop_bits(struct termios *settings, uint32_t stop_bits) {
-    if (stop_bits == 0 || stop_bits > 3)
+static void set_stop_bits(struct termios *settings, int32_t stop_bits) {
+    if (stop_bits < 1 || stop_bits > 3)
         mono_raise_exception(mono_get_exception_argument_out_of_range("StopBits"));
     settings->c_cflag = stop_bits == 1 ? settings->c_cflag & ~CSTOPB : settings->c_cflag | CSTOPB;
+}
+
+/* System.IO.Ports.Handshake: bit 0 XOnXOff, bit 1 RequestToSend. */
+static void set_handshake(struct termios *settings, int32_t handshake) {
+    settings->c_iflag = handshake & 1 ? settings->c_iflag | IXON | IXOFF : settings->c_iflag & ~(IXON | IXOFF);
+    settings->c_cflag = handshake & 2 ? settings->c_cflag | CRTSCTS : settings->c_cflag & ~CRTSCTS;
 }
 
 static void Serial_Init(MonoObject *self, uint32_t id, uint8_t interface_index, uint8_t type, int32_t baudrate, uint32_t parity, int32_t data_bits, uint32_t stop_bits) {
@@ -322,7 +330,6 @@ static int32_t Serial_GetDataBits(MonoObject *self) {
     return size == CS5 ? 5 : size == CS6 ? 6 : size == CS7 ? 7 : 8;
 }
 
-/* System.IO.Ports.Handshake: bit 0 XOnXOff, bit 1 RequestToSend. */
 static uint32_t Serial_GetHandshake(MonoObject *self) {
     struct termios settings = line_settings(self);
     return (settings.c_iflag & IXON ? 1 : 0) | (settings.c_cflag & CRTSCTS ? 2 : 0);
@@ -337,36 +344,17 @@ static uint32_t Serial_GetParity(MonoObject *self) {
 
 static uint32_t Serial_GetStopBits(MonoObject *self) { return line_settings(self).c_cflag & CSTOPB ? 2 : 1; }
 
-static void Serial_SetBaudrate(MonoObject *self, int32_t value) {
+static void change(MonoObject *self, void (*set)(struct termios *, int32_t), int32_t value) {
     struct termios settings = line_settings(self);
-    set_baudrate(&settings, value);
+    set(&settings, value);
     apply(self, &settings);
 }
 
-static void Serial_SetDataBits(MonoObject *self, int32_t value) {
-    struct termios settings = line_settings(self);
-    set_data_bits(&settings, value);
-    apply(self, &settings);
-}
-
-static void Serial_SetHandshake(MonoObject *self, uint32_t value) {
-    struct termios settings = line_settings(self);
-    settings.c_iflag = value & 1 ? settings.c_iflag | IXON | IXOFF : settings.c_iflag & ~(IXON | IXOFF);
-    settings.c_cflag = value & 2 ? settings.c_cflag | CRTSCTS : settings.c_cflag & ~CRTSCTS;
-    apply(self, &settings);
-}
-
-static void Serial_SetParity(MonoObject *self, uint32_t value) {
-    struct termios settings = line_settings(self);
-    set_parity(&settings, value);
-    apply(self, &settings);
-}
-
-static void Serial_SetStopBits(MonoObject *self, uint32_t value) {
-    struct termios settings = line_settings(self);
-    set_stop_bits(&settings, value);
-    apply(self, &settings);
-}
+static void Serial_SetBaudrate(MonoObject *self, int32_t value) { change(self, set_baudrate, value); }
+static void Serial_SetDataBits(MonoObject *self, int32_t value) { change(self, set_data_bits, value); }
+static void Serial_SetHandshake(MonoObject *self, uint32_t value) { change(self, set_handshake, value); }
+static void Serial_SetParity(MonoObject *self, uint32_t value) { change(self, set_parity, value); }
+static void Serial_SetStopBits(MonoObject *self, uint32_t value) { change(self, set_stop_bits, value); }
 
 /* --- USBH_Mouse: the target gives reports of buttons, dx, dy and wheel --- */
 
