@@ -172,7 +172,7 @@ static MonoClassField *id_field(MonoObject *self, const char *name) {
     return mono_class_get_field_from_name(mono_object_get_class(self), name);
 }
 
-static struct handle *open_handle(MonoObject *self, const char *field, unsigned id, int flags) {
+static void open_handle(MonoObject *self, const char *field, unsigned id, int flags) {
     char path[PATH_MAX] = "";
     pthread_mutex_lock(&lock);
     for (int i = 0; i < device_count; i++)
@@ -197,7 +197,6 @@ static struct handle *open_handle(MonoObject *self, const char *field, unsigned 
     }
     index++;
     mono_field_set_value(self, id_field(self, field), &index);
-    return &handles[index - 1];
 }
 
 static struct handle *get_handle(MonoObject *self, const char *field) {
@@ -358,11 +357,11 @@ static void Serial_SetStopBits(MonoObject *self, uint32_t value) { change(self, 
 
 /* --- USBH_Mouse: the target gives reports of buttons, dx, dy and wheel --- */
 
-static int clamp(int value, int min, int max) { return value < min ? min : value > max ? max : value; }
+static long clamp(long value, long min, long max) { return value < min ? min : value > max ? max : value; }
 
 static void place_cursor(struct handle *mouse, long x, long y) {
-    mouse->x = clamp(clamp(x, INT_MIN, INT_MAX), mouse->min_x, mouse->max_x);
-    mouse->y = clamp(clamp(y, INT_MIN, INT_MAX), mouse->min_y, mouse->max_y);
+    mouse->x = clamp(x, mouse->min_x, mouse->max_x);
+    mouse->y = clamp(y, mouse->min_y, mouse->max_y);
 }
 
 static void Mouse_Init(MonoObject *self, uint32_t id, uint8_t interface_index) { open_handle(self, "mouseID", id, O_RDONLY); }
