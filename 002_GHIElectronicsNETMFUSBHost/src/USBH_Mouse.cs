@@ -186,13 +186,13 @@ namespace GHIElectronics.NETMF.USBHost {
                 // Raised with null args before the handlers are cleared.
                 this._Disconnected(this, null);
 
-                // Clearing these while the polling thread may still be running can make its next
-                // raise throw on a null delegate.
-                this._MouseDown = null;
-                this._MouseUp = null;
-                this._MouseMove = null;
-                this._MouseWheel = null;
-                this._Disconnected = null;
+                // Cleared back to the dummy, not null, as the polling thread may still raise one
+                // more event.
+                this._MouseDown = new USBH_MouseEventHandler(_Dummy);
+                this._MouseUp = new USBH_MouseEventHandler(_Dummy);
+                this._MouseMove = new USBH_MouseEventHandler(_Dummy);
+                this._MouseWheel = new USBH_MouseEventHandler(_Dummy);
+                this._Disconnected = new USBH_MouseEventHandler(_Dummy);
             }
         }
 

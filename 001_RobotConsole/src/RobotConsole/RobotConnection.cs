@@ -19,11 +19,12 @@ namespace RobotConsole
         bool complete;
 
         string messageString = "";
+        object messageLock = new object();
         /// <summary>
         /// Returns everything received since the last read and clears it, so each reply is handed
-        /// out once only.
+        /// out once only; the lock keeps text that arrives meanwhile for the next read.
         /// </summary>
-        public string MessageString { get { string tempStr = messageString; messageString = ""; return tempStr; } }
+        public string MessageString { get { lock (messageLock) { string tempStr = messageString; messageString = ""; return tempStr; } } }
 
         /// <summary>
         /// Open must be called first; xbeePort is null until then.
@@ -55,11 +56,15 @@ namespace RobotConsole
                 xbeePort.Read(data, 0, dataCount);
 
                 // Flush is false so an incomplete trailing byte sequence stays in the decoder
-                // instead of becoming a replacement character.
-                decoder.Convert(data, 0, dataCount, charBuffer, 0, BUFFER_SIZE, false,
-                    out bytesUsed, out charsUsed, out complete);
+                // instead of becoming a replacement character. Each pass converts what fits the
+                // buffer, until every byte read is used.
+                for (int offset = 0; offset < dataCount; offset += bytesUsed)
+                {
+                    decoder.Convert(data, offset, dataCount - offset, charBuffer, 0, BUFFER_SIZE, false,
+                        out bytesUsed, out charsUsed, out complete);
 
-                messageString += new string(charBuffer, 0, charsUsed);
+                    lock (messageLock) { messageString += new string(charBuffer, 0, charsUsed); }
+                }
             }
         }
     }

@@ -122,7 +122,8 @@ namespace WatchRobot{
                         successfulReading = false;
                     }
                 }
-                catch { }
+                // A failed write or read also marks the watch inactive.
+                catch { successfulReading = false; }
             }
         }
 

@@ -42,6 +42,20 @@ namespace RobotConsole.Tests
                 message += ReadUntil(robot, "°>");
                 Assert.Equal("<Distance:42°>", message);
                 Assert.Equal("", robot.MessageString);
+
+                // A reply longer than the 100-character buffer, pending whole when the event fires.
+                string longAnswer = "<" + new string('7', 300) + ">";
+                robotEnd.Write(longAnswer);
+                ReadUntil(robot, longAnswer);
+
+                // Replies arriving while the loop reads and clears the text are all kept.
+                string burst = "";
+                for (int i = 0; i < 2000; i++)
+                    burst += "<Left:OK>";
+                Thread writer = new Thread(() => { for (int i = 0; i < 2000; i++) robotEnd.Write("<Left:OK>"); });
+                writer.Start();
+                ReadUntil(robot, burst);
+                writer.Join();
             }
             finally
             {
@@ -52,7 +66,7 @@ namespace RobotConsole.Tests
         static string ReadUntil(RobotConnection robot, string expected)
         {
             string message = "";
-            for (DateTime end = DateTime.Now.AddSeconds(5); message.Length < expected.Length && DateTime.Now < end; Thread.Sleep(50))
+            for (DateTime end = DateTime.Now.AddSeconds(5); message.Length < expected.Length && DateTime.Now < end;)
                 message += robot.MessageString;
             Assert.Equal(expected, message);
             return message;
