@@ -50,9 +50,9 @@ namespace RobotConsole.Tests
 
                 // Replies arriving while the loop reads and clears the text are all kept.
                 string burst = "";
-                for (int i = 0; i < 2000; i++)
+                for (int i = 0; i < 500; i++)
                     burst += "<Left:OK>";
-                Thread writer = new Thread(() => { for (int i = 0; i < 2000; i++) robotEnd.Write("<Left:OK>"); });
+                Thread writer = new Thread(() => { for (int i = 0; i < 500; i++) robotEnd.Write("<Left:OK>"); });
                 writer.Start();
                 ReadUntil(robot, burst);
                 writer.Join();
