@@ -5,8 +5,8 @@ set -e
 cd "$(dirname "$0")"
 dotnet build Robot.slnx
 gcc -Wall -O2 -o stubs/firmware/firmware stubs/firmware/firmware.c $(pkg-config --cflags --libs mono-2)
-dotnet test --no-build 001_RobotConsole/tests/RobotConsole.Tests
-tests=002_GHIElectronicsNETMFUSBHost/tests/USBHost.Tests/bin/Debug/net48
+dotnet test --no-build RobotConsole/tests/RobotConsole.Tests
+tests=GHIElectronics.NETMF.USBHost/tests/USBHost.Tests/bin/Debug/net48
 # A Watch takes every device that connects for the life of its process, so its tests run alone.
 for run in "-noclass USBHost.Tests.WatchTests" "-class USBHost.Tests.WatchTests"; do
     ports=$(mktemp -d)

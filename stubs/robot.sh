@@ -4,4 +4,4 @@
 socat pty,link=COM2,rawer EXEC:"python3 $(dirname "$0")/robot.py ${1:?give the distance}" &
 trap 'kill $! 2>/dev/null' EXIT
 while [ ! -e COM2 ]; do sleep 0.1; done
-dotnet run --project 001_RobotConsole/src/RobotConsole
+dotnet run --project RobotConsole/src/RobotConsole

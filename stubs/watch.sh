@@ -6,4 +6,4 @@ export USBH_PORTS=$(mktemp -d)
 socat -t 0 pty,link="$USBH_PORTS/Serial-watch",rawer EXEC:"python3 $(dirname "$0")/watch-dongle.py ${1:?give a samples file}" &
 trap 'kill $! 2>/dev/null; rm -rf "$USBH_PORTS"' EXIT
 while [ ! -e "$USBH_PORTS/Serial-watch" ]; do sleep 0.1; done
-stubs/firmware/firmware 001_RobotConsole/example/WatchExample/bin/Debug/net48/WatchExample.exe
+stubs/firmware/firmware RobotConsole/example/WatchExample/bin/Debug/net48/WatchExample.exe
