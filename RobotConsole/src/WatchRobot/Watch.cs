@@ -92,11 +92,11 @@ namespace WatchRobot{
                 {
                     watchComs.Write(readAccel, 0, readAccel.Length);
 
-                    int bitsRead = watchComs.Read(buffer, 0, buffer.Length);
+                    int bytesRead = watchComs.Read(buffer, 0, buffer.Length);
 
                     // Only whole replies read now, with this four-byte header, are accepted; bytes
                     // 4 to 6 then hold X, Y and Z.
-                    if (bitsRead >= 7 && buffer[0] == 0xFF && buffer[1] == 0x06 && buffer[2] == 0x07 && buffer[3] == 0x01)
+                    if (bytesRead >= 7 && buffer[0] == 0xFF && buffer[1] == 0x06 && buffer[2] == 0x07 && buffer[3] == 0x01)
                     {
                         lock (watchLock)
                         {
@@ -112,8 +112,7 @@ namespace WatchRobot{
 
                         if (NewReading != null)
                         {
-                            Thread thr = new Thread(newReadingEvent);
-                            thr.Start();
+                            new Thread(newReadingEvent).Start();
                         }
                     }
                     else
