@@ -110,8 +110,8 @@ namespace GHIElectronics.NETMF.USBHost {
                 UInt32 deviceID = eventID;
                 // data2 packs the interface index in its low byte and the device type in the next
                 // byte.
-                Byte INTERFACE_INDEX = (Byte)(data2 >> 0);
-                Byte type = (Byte)((data2 >> 8));
+                Byte interfaceIndex = (Byte)data2;
+                Byte type = (Byte)(data2 >> 8);
 
                 UInt16 vendorID;
                 UInt16 productID;
@@ -119,7 +119,7 @@ namespace GHIElectronics.NETMF.USBHost {
 
                 GetDeviceParams(deviceID, out vendorID, out productID, out portNumber);
 
-                device = new USBH_Device(deviceID, INTERFACE_INDEX, (USBH_DeviceType)type, vendorID, productID, portNumber);
+                device = new USBH_Device(deviceID, interfaceIndex, (USBH_DeviceType)type, vendorID, productID, portNumber);
                 deviceList.Add(device);
                 _DeviceConnectedEvent(device);
             }
@@ -171,8 +171,7 @@ namespace GHIElectronics.NETMF.USBHost {
                 isStarted = true;
             }
 
-            USBH_Device[] deviceArrayList = (USBH_Device[])deviceList.ToArray(typeof(USBH_Device));
-            return deviceArrayList;
+            return (USBH_Device[])deviceList.ToArray(typeof(USBH_Device));
         }
         #endregion
     }
