@@ -23,7 +23,7 @@ namespace GHIElectronics.NETMF.USBHost {
     public class USBH_Printer : USBH_Device {
         uint printerID;
         [MethodImpl(MethodImplOptions.InternalCall)]
-        private extern void Init(UInt32 id, Byte interaceIndex);
+        private extern void Init(UInt32 id, Byte interfaceIndex);
         [MethodImpl(MethodImplOptions.InternalCall)]
         extern ~USBH_Printer();
         [MethodImpl(MethodImplOptions.InternalCall)]
@@ -65,8 +65,8 @@ namespace GHIElectronics.NETMF.USBHost {
         void USBHostController_DeviceDisconnectedEvent(USBH_Device device) {
             if (device.ID == this.ID) {
                 USBHostController.DeviceDisconnectedEvent -= new USBH_DeviceConnectionEventHandler(USBHostController_DeviceDisconnectedEvent);
-                this._DisconnectedEvent (this, null);
-                this._DisconnectedEvent  = null;
+                this._DisconnectedEvent(this, null);
+                this._DisconnectedEvent = null;
             }
         }
 
